@@ -1,0 +1,7 @@
+namespace QuaroRia.Services;
+
+public enum EntitlementKind
+{
+    Trial,
+    License,
+}
